@@ -264,7 +264,7 @@ namespace CalroVex {
             AddResult(true);
             test.Clear();
             CurrentPart="Berichten sturen";
-            calc.Attempt("std-Bericht");
+            calc.Attempt("std-Berichten");
             bool berichtcorrect = test.BerichtCheck(3, 5);
             berichtcorrect &= test.BerichtCheck(4, 3);
             berichtcorrect &= test.BerichtCheck(1, 5);
