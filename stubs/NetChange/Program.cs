@@ -23,6 +23,11 @@ namespace NetChange {
 			Start(() => { foreach (var line in Outbox.GetConsumingEnumerable()) writer.WriteLine(line); });
 		}
 
+		public void Close() {
+			Outbox.CompleteAdding();
+			Client.Close();
+		}
+
 		public static void Start(Action run) {
 			new Thread(() => { try { run(); } catch { } }) { IsBackground = true }.Start();
 		}
@@ -94,7 +99,7 @@ namespace NetChange {
 				link.Outbox.Add("HELLO " + Me);
 			lock (Lock) {
 				if (Links.ContainsKey(port)) {
-					client.Close();
+					link.Close();
 					return;
 				}
 				Links[port] = link;
@@ -121,8 +126,7 @@ namespace NetChange {
 		}
 
 		static void Drop(int port) {
-			Links[port].Outbox.CompleteAdding();
-			Links[port].Client.Close();
+			Links[port].Close();
 			Links.Remove(port);
 			Console.WriteLine("Disconnected: " + port);
 			NewOwnList();
@@ -179,16 +183,15 @@ namespace NetChange {
 			queue.Enqueue(Me);
 			while (queue.Count > 0) {
 				int node = queue.Dequeue();
-				foreach (int other in Neighbours(node).ToList())
+				foreach (int other in Neighbours(node))
 					if (!next.ContainsKey(other)) {
 						next[other] = new[] { next[node][0] + 1, node == Me ? other : next[node][1] };
 						queue.Enqueue(other);
 					}
 			}
 			foreach (var r in next.OrderBy(r => r.Key))
-				if (!Route.TryGetValue(r.Key, out var old) || old[0] != r.Value[0] || old[1] != r.Value[1])
-					if (r.Key != Me)
-						Console.WriteLine("Distance to {0} is now {1} via {2}", r.Key, r.Value[0], r.Value[1]);
+				if (r.Key != Me && (!Route.TryGetValue(r.Key, out var old) || old[0] != r.Value[0] || old[1] != r.Value[1]))
+					Console.WriteLine("Distance to {0} is now {1} via {2}", r.Key, r.Value[0], r.Value[1]);
 			foreach (var port in Route.Keys.Except(next.Keys).OrderBy(port => port))
 				Console.WriteLine("Unreachable: " + port);
 			Route = next;
