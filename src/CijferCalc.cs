@@ -94,10 +94,9 @@ namespace CalroVex {
 			}
 			if (falen) {
 				// The locking penalty is capped at 2 and never exceeds the points at risk: with
-				// only BerichtNaVerandering at 0.5 failing, 0.5 is subtracted, although the CSV
-				// row always shows -2.
+				// only BerichtNaVerandering at 0.5 failing, 0.5 is subtracted and the row shows -0.5.
 				score -= Math.Min(2, max);
-				builder.AppendLine(String.Format("Fout in de locking;-;-;-2;-"));
+				builder.AppendLine(String.Format("Fout in de locking;-;-;{0};-", -Math.Min(2, max)));
 			}
 			if (!FixedLimit) {
 				// One bonus point when the limit is not fixed; the report totals out of 18.

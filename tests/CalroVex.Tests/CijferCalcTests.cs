@@ -41,7 +41,7 @@ namespace CalroVex.Tests {
 			Feed(calc, "Connect", 3, 1);
 			var table = calc.Cijfer();
 			Assert.Equal(String.Format("Connect;1;3;{0};1", 0.5), Row(table, "Connect"));
-			Assert.Equal("Fout in de locking;-;-;-2;-", Row(table, "Fout in de locking"));
+			Assert.Equal(String.Format("Fout in de locking;-;-;{0};-", -0.5), Row(table, "Fout in de locking"));
 			Assert.Equal("BovenLimiet;0;1;0;1", Row(table, "BovenLimiet"));
 			Assert.Equal(Total(0), Row(table, "Totaal"));
 		}
@@ -52,7 +52,9 @@ namespace CalroVex.Tests {
 			Feed(calc, "Disconnect", 2, 1);
 			Feed(calc, "NetwerkPartitie", 2, 1);
 			Feed(calc, "Berichten", 2, 1);
-			Assert.Equal(Total(1), Row(calc.Cijfer(), "Totaal"));
+			var table = calc.Cijfer();
+			Assert.Equal("Fout in de locking;-;-;-2;-", Row(table, "Fout in de locking"));
+			Assert.Equal(Total(1), Row(table, "Totaal"));
 
 			calc = new CijferCalc { Connected = 0 };
 			Feed(calc, "BerichtNaVerandering", 2, 1);
