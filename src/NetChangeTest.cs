@@ -603,12 +603,20 @@ namespace CalroVex
 
         // Loopt alle nodes af door Distance 1 kleiner te nemen.
         // Mag, gebruikt voor testcases zodat ze wat sneller kunnen
-        public bool CheckRoute(int b, int a, bool verbose) 
+        public bool CheckRoute(int b, int a, bool verbose, int hops = 0) 
         {
             // Walks back from b through the node that forwarded to it until it reaches a node next
-            // to the sender a. Each step moves one node, so a forwarding loop would never end.
+            // to the sender a. A route without a loop takes fewer than N steps back.
             if (Distance[b,a] == 1)
                 return true;
+
+            if (hops >= N)
+            {
+                if (verbose)
+                    AddLine(string.Format(" - Het bericht is in een lus rondgestuurd (via node {0}), de route komt nooit bij {1} uit.",
+                        b + PortOffset, a + PortOffset));
+                return false;
+            }
 
             int d = -1;
 
@@ -643,7 +651,7 @@ namespace CalroVex
                 return false;
             }
 
-            return CheckRoute(d, a, verbose);
+            return CheckRoute(d, a, verbose, hops + 1);
         }
 
         public void ClearRoutingData()

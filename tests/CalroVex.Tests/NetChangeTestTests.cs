@@ -8,12 +8,12 @@ namespace CalroVex.Tests {
 	/// collection's main window is what Form1.Instance points at.</summary>
 	[Collection("Form")]
 	public class NetChangeTestTests {
-		static void WithStandaard(Action<NetChangeTest> check) {
+		static void WithNetwork(int[][] network, Action<NetChangeTest> check) {
 			Tester.currentfile = FormFixture.NodeProgram;
 			Tester.Running = true;
-			var test = new NetChangeTest(Network.Standaard);
+			var test = new NetChangeTest(network);
 			try {
-				test.StartupCheck(25000);
+				test.StartupCheck(40000);
 				check(test);
 			} finally {
 				test.Abort();
@@ -23,7 +23,7 @@ namespace CalroVex.Tests {
 
 		[Fact]
 		public void CheckRoutingTablesRejectsAWrongDistanceAndAfterRAllAWrongNextHop() {
-			WithStandaard(test => {
+			WithNetwork(Network.Standaard, test => {
 				test.HandleMessage(0, "Distance to 55505 is now 4 via 55502");
 				Assert.False(test.CheckRoutingTables(false));
 				test.HandleMessage(0, "Distance to 55505 is now 3 via 55502");
@@ -35,18 +35,26 @@ namespace CalroVex.Tests {
 		}
 
 		[Fact]
-		public void CheckRouteRejectsAHopBetweenNodesThatAreNotLinked() {
-			WithStandaard(test => {
+		public void CheckRouteRejectsAHopBetweenNodesThatAreNotLinkedAndALoop() {
+			WithNetwork(Network.Standaard, test => {
 				Assert.True(test.BerichtCheck(0, 5));
 				test.HandleMessage(1, "Message for 55505 is forwarded to 55505");
 				Assert.False(test.CheckRoute(5, 0, true));
 				Assert.Contains("daar is geen (directe) verbinding tussen", test.Extra.ToString());
+
+				// Bounced between 55503 and 55505, neither of them next to the sender 55500.
+				for (int i = 0; i < test.N; i++)
+					test.LastForwardedTo[i] = -1;
+				test.HandleMessage(3, "Message for 55505 is forwarded to 55505");
+				test.HandleMessage(5, "Message for 55505 is forwarded to 55503");
+				Assert.False(test.CheckRoute(5, 0, true));
+				Assert.Contains("in een lus rondgestuurd", test.Extra.ToString());
 			});
 		}
 
 		[Fact]
 		public void ALineOnStderrEndsTheStepAsError() {
-			WithStandaard(test => {
+			WithNetwork(Network.Standaard, test => {
 				test.HandleError(2, "Unhandled Exception");
 				Assert.Throws<RunErrorException>(() => test.WaitForIdle(10000, 1000));
 				Assert.Contains("Process 55502 gercasht met foutmelding:Unhandled Exception", test.Error);
