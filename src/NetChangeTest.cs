@@ -219,6 +219,9 @@ namespace CalroVex
         /// </summary>
         void UpdateDistTable_unsafe(int i, int j)
         {
+            // The table has 17 rows and columns; larger networks show only that corner.
+            if (i >= Form1.DistanceTable.RowCount || j >= Form1.DistanceTable.ColumnCount)
+                return;
             string d1 = Distance[i,j].ToString();
             if (d1 == "-1" || d1 == "21") d1 = "-";
             string d2 = ProgDistance[i,j].ToString();
@@ -284,8 +287,8 @@ namespace CalroVex
         public void HandleMessage(int process, string message)
         {
             try {
-            // Only the first 18 nodes have a console in the form.
-            if(process < 18)
+            // Only the first 17 nodes have a console in the form.
+            if(process < Form1.Consoles.Length)
             {
                 AddTextToRTB(Form1.Consoles[process], message);
             }
@@ -531,7 +534,8 @@ namespace CalroVex
                 CheckforErrors();
             }
 
-            AddTextToRTB(Form1.Consoles[a], "> " + command);
+            if (a < Form1.Consoles.Length)
+                AddTextToRTB(Form1.Consoles[a], "> " + command);
             
 			// Fixed delays give the programs time to react: 1000 ms per command, or 200 ms for R,
 			// when slowed; otherwise 100 ms, except for R.

@@ -53,6 +53,11 @@ namespace CalroVex.Tests {
 		}
 
 		[Fact]
+		public void ANetworkWithMoreNodesThanConsolesStartsAndCarriesMessages() {
+			WithNetwork(Network.Line(19), test => Assert.True(test.BerichtCheck(18, 0)));
+		}
+
+		[Fact]
 		public void ALineOnStderrEndsTheStepAsError() {
 			WithNetwork(Network.Standaard, test => {
 				test.HandleError(2, "Unhandled Exception");
