@@ -375,7 +375,7 @@ namespace CalroVex
 
         /// <summary>
         /// Only the first failing process is recorded and kills all the others; stderr from any
-        /// other process is then ignored. Process 0 never matches the &gt; 0 guard.
+        /// other process is then ignored.
         /// </summary>
         public void HandleError(int p, string message)
         {
@@ -383,7 +383,7 @@ namespace CalroVex
             // same object.
             lock(Error)
             {
-                if (ErrorProcess > 0 && ErrorProcess != p)
+                if (ErrorProcess >= 0 && ErrorProcess != p)
                     return;
                 ErrorProcess = p;
             }
@@ -449,7 +449,7 @@ namespace CalroVex
 
             if (loglength > 2500000) {
                 lock(Error) {
-                if (ErrorProcess > 0)
+                if (ErrorProcess >= 0)
                     return;
                     // Marks the error as not coming from any node, so that a later HandleError
                     // call returns early.
