@@ -292,7 +292,8 @@ namespace CalroVex
             {
                 AddTextToRTB(Form1.Consoles[process], message);
             }
-            Outputs[process].AppendLine(message.Trim());
+            lock(Log)
+                Outputs[process].AppendLine(message.Trim());
 
 			lock(Log)
             {
@@ -518,7 +519,8 @@ namespace CalroVex
         {
             LastMessage = GlobalTimer.ElapsedMilliseconds;
 
-            Outputs[a].AppendLine("> " + command);
+            lock(Log)
+                Outputs[a].AppendLine("> " + command);
 
             lock(Log)
             {

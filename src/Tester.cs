@@ -87,7 +87,9 @@ namespace CalroVex {
             if (logging == "")
                 message += "(niet gestart)";
             for (int i = 0; i < test.Instances.Length; i++) {
-                string pOut = test.Outputs[i].ToString().Trim();
+                string pOut;
+                lock (test.Log)
+                    pOut = test.Outputs[i].ToString().Trim();
                 if (pOut == "")
                     continue;
                 // Process labels are index plus NetChangeTest.PortOffset, so they match the
