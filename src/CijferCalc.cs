@@ -95,8 +95,9 @@ namespace CalroVex {
 			if (falen) {
 				// The locking penalty is capped at 2 and never exceeds the points at risk: with
 				// only BerichtNaVerandering at 0.5 failing, 0.5 is subtracted and the row shows -0.5.
-				score -= Math.Min(2, max);
-				builder.AppendLine(String.Format("Fout in de locking;-;-;{0};-", -Math.Min(2, max)));
+				double penalty = Math.Min(2, max);
+				score -= penalty;
+				builder.AppendLine(String.Format("Fout in de locking;-;-;{0};-", -penalty));
 			}
 			if (!FixedLimit) {
 				// One bonus point when the limit is not fixed; the report totals out of 18.

@@ -292,11 +292,9 @@ namespace CalroVex
             {
                 AddTextToRTB(Form1.Consoles[process], message);
             }
-            lock(Log)
-                Outputs[process].AppendLine(message.Trim());
-
 			lock(Log)
             {
+                Outputs[process].AppendLine(message.Trim());
                 Log.AppendLine((PortOffset + process).ToString() + " < " + message.Trim());
             }			
 
@@ -520,10 +518,8 @@ namespace CalroVex
             LastMessage = GlobalTimer.ElapsedMilliseconds;
 
             lock(Log)
-                Outputs[a].AppendLine("> " + command);
-
-            lock(Log)
             {
+                Outputs[a].AppendLine("> " + command);
                 Log.AppendLine((PortOffset + a).ToString() + " > " + command);
             }
 
