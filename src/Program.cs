@@ -13,8 +13,8 @@ namespace CalroVex
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-			                // Command-line arguments are passed on to the form unchanged.
-			                Application.Run(new Form1(argv));
+            // Command-line arguments are passed on to the form unchanged.
+            Application.Run(new Form1(argv));
         }
     }
 }
