@@ -299,7 +299,7 @@ namespace CalroVex {
 						MessageBox.Show("Kon geen executable vinden. Zorg ervoor dat het programma in dezelfde map staat als je .cs bestanden en dat je eerst hebt gecompileerd (F5 of F6 in visual studio).", "Bestand niet gevonden", MessageBoxButtons.OK, MessageBoxIcon.Error);
 					} else {
 						// Clear een eventuele vorige exe die nog niet is beeindigd (kan niet draaien door 'file denied')
-						KillProcessses(path);
+						KillProcesses(path);
 						testCaseView.Items.Clear();
 						this.Cursor = Cursors.WaitCursor;
 						test.Cursor = Cursors.Default;
@@ -325,7 +325,7 @@ namespace CalroVex {
         /// Handig is dit bijvoorbeeld in geval van vastzittende netwerkdraden op de server (overmatig geflood met onnodige foutmeldingen).
         /// </summary>
         /// <param name="filename">Het pad van het uitvoerbare bestand.</param>
-		public void KillProcessses(String filename) {
+		public void KillProcesses(String filename) {
 			try {
 				// Paths are compared in lower case because Windows paths are not case-sensitive.
 				filename = IO.Path.GetFullPath(filename).ToLower();

@@ -420,7 +420,7 @@ namespace CalroVex
 
             // Also removes any leftover processes of the same executable that Instances does not
             // reach.
-            Form1.Instance.KillProcessses(Tester.currentfile);
+            Form1.Instance.KillProcesses(Tester.currentfile);
 
             foreach(Process p in Instances) {
                 try {
