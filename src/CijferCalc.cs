@@ -119,11 +119,11 @@ namespace CalroVex {
 		public void Attempt(string name) {
 			// Attempt, then Correct or Incorrect, is the expected order; calling Correct twice
 			// counts only once.
-			int giveback = 0;
-			if (!Attempts.TryGetValue(name, out giveback)) {
+			int count = 0;
+			if (!Attempts.TryGetValue(name, out count)) {
 				Attempts.Add(name, 1);
 				Corrects.Add(name, 0);
-			} else Attempts[name] = giveback + 1;
+			} else Attempts[name] = count + 1;
 			LastAttempt = name;
 		}
 		/// <summary>
@@ -131,10 +131,10 @@ namespace CalroVex {
 		/// </summary>
 		public void Correct() {
 			if (LastAttempt == "") return;
-			int giveback = 0;
+			int count = 0;
 			// Corrects already has the key after Attempt, so the add branch only matters if
 			// LastAttempt came from elsewhere.
-			if (!Corrects.TryGetValue(LastAttempt, out giveback)) Corrects.Add(LastAttempt, 1); else Corrects[LastAttempt] = giveback + 1;
+			if (!Corrects.TryGetValue(LastAttempt, out count)) Corrects.Add(LastAttempt, 1); else Corrects[LastAttempt] = count + 1;
 			LastAttempt = "";
 		}
 		/// <summary>
