@@ -34,11 +34,10 @@ namespace CalroVex {
 
 			// CustomText can be null before it is first set; the text is centred on the whole
 			// control, not the inner rectangle.
-			string text = CustomText;
 			using (Font f = new Font(FontFamily.GenericSerif, 10)) {
-				SizeF len = g.MeasureString(text, f);
+				SizeF len = g.MeasureString(CustomText, f);
 				Point location = new Point(Convert.ToInt32((Width / 2) - len.Width / 2), Convert.ToInt32((Height / 2) - len.Height / 2));
-				g.DrawString(text, f, Brushes.Red, location);
+				g.DrawString(CustomText, f, Brushes.Red, location);
 			}
 		}
 	}

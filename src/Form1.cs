@@ -331,8 +331,7 @@ namespace CalroVex {
 				filename = IO.Path.GetFullPath(filename).ToLower();
 				var vshost = filename.Replace(".exe", ".vshost.exe");
 				// Query
-				var str = "SELECT ExecutablePath, ProcessID FROM Win32_Process";
-				ManagementObjectSearcher query = new ManagementObjectSearcher(str);
+				var query = new ManagementObjectSearcher("SELECT ExecutablePath, ProcessID FROM Win32_Process");
 				// Vergelijk ieder proces met het uitvoerbare bestand
 				foreach (ManagementObject manObj in query.Get()) {
 					try {

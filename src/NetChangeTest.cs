@@ -102,8 +102,7 @@ namespace CalroVex
             {
                 // The first argument is the node's own port and each neighbour's port follows,
                 // e.g. node 2 with neighbours 0 and 3 gets "55502 55500 55503".
-                int p = PortOffset + i;
-                string argv = p.ToString();
+                string argv = (PortOffset + i).ToString();
 
                 Connections[i,i] = 0;
 
@@ -276,8 +275,7 @@ namespace CalroVex
 			}
 			} catch {}
 
-            Process p = Process.Start(start);
-            return p;
+            return Process.Start(start);
         }
 
         /// <summary>
